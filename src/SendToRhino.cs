@@ -89,7 +89,7 @@ namespace ObveZo
             // A GUID name keeps concurrent or repeated stagings from colliding. The extension
             // tells -_Import which reader to use.
             var path = Path.Combine(Path.GetTempPath(), $"solvolin-{Guid.NewGuid():N}{ext}");
-            await File.WriteAllBytesAsync(path, bytes);
+            File.WriteAllBytes(path, bytes);
             return new StagedPart(path, name, isGem, glbFix);
         }
 

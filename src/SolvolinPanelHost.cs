@@ -23,6 +23,8 @@ public class SolvolinPanelHost : UserControl
         _webView.Dock = DockStyle.Fill;
         Controls.Add(_webView);
         HandleCreated += async (_, _) => await EnsureWebViewAsync();
+        // Teardown closes the channel, so the commands open the panel again instead of steering a gone page.
+        Disposed += (_, _) => { PanelChannel.ExecuteScript = null; PanelChannel.ReloadPage = null; };
     }
 
     private async Task EnsureWebViewAsync()
@@ -76,8 +78,8 @@ public class SolvolinPanelHost : UserControl
 
             await RhinoBridge.AttachAsync(core);
 
-            // `surface=rhino` tells the site this is the plugin.
-            core.Navigate("https://solvolin.example/dashboard?surface=rhino");
+            // `surface=rhino` tells the site this is the plugin; PanelHome is an app path the policy keeps in the panel.
+            core.Navigate(NavigationPolicy.PanelHome);
         }
         catch (Exception ex)
         {
