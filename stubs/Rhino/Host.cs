@@ -22,13 +22,13 @@ internal static class Host
     [STAThread]
     private static void Main(string[] args)
     {
-        Console.OutputEncoding = new UTF8Encoding(false);
+        Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true });
         var types = Assembly.LoadFrom(args[0]).GetTypes().Where(t => !t.IsAbstract).ToList();
         foreach (var type in types.Where(typeof(PlugIn).IsAssignableFrom))
         {
             var error = "";
             var code = ((PlugIn)Activator.CreateInstance(type)).Load(ref error);
-            RhinoApp.WriteLine($"{type.Name}: OnLoad {code} {error}");
+            RhinoApp.WriteLine($"{type.Name}: OnLoad {code} {error}".TrimEnd());
         }
         foreach (var type in types.Where(typeof(Command).IsAssignableFrom))
         {
@@ -111,5 +111,6 @@ internal static class Host
         {
             RhinoApp.WriteLine($"Object \"{o.Attributes.Name}\" layer \"{doc.Layers.FullPath(doc.Layers[o.Attributes.LayerIndex])}\" extent {o.Extent}");
         }
+        RhinoApp.WriteLine($"{doc.Objects.Count()} object(s)");
     }
 }

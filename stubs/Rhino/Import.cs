@@ -37,7 +37,10 @@ internal static class FileImport
         return true;
     }
 
-    /// <summary>Binary glTF: one part per node with a mesh, its extent from the POSITION accessors' min and max (metres).</summary>
+    /// <summary>
+    /// Binary glTF: one part per node with a mesh, its extent from the POSITION accessors' min and max, in metres as
+    /// glTF stores them, converted to the document's millimetres.
+    /// </summary>
     private static List<(string, BoundingBox)> ReadGlb(byte[] bytes)
     {
         if (Encoding.ASCII.GetString(bytes, 0, 4) != "glTF" || Encoding.ASCII.GetString(bytes, 16, 4) != "JSON")
@@ -65,7 +68,7 @@ internal static class FileImport
         }
         return parts;
 
-        static Point3d Point(JsonElement xyz) => new(xyz[0].GetDouble(), xyz[1].GetDouble(), xyz[2].GetDouble());
+        static Point3d Point(JsonElement xyz) => new(xyz[0].GetDouble() * 1000, xyz[1].GetDouble() * 1000, xyz[2].GetDouble() * 1000);
     }
 
     /// <summary>ISO-10303-21 text: one part per MANIFOLD_SOLID_BREP, named by its label; each gets the extent of the file's points.</summary>
