@@ -14,7 +14,7 @@ public static class Panels
     private static readonly Dictionary<Guid, Control> Open = new();
 
     /// <summary>Where the host's window docks the open panels.</summary>
-    internal static Panel Dock { get; } = new() { Dock = DockStyle.Right, Width = 420 };
+    internal static Panel Dock { get; } = new() { Dock = DockStyle.Right, Width = 420, BorderStyle = BorderStyle.Fixed3D };
 
     internal static IEnumerable<string> Captions => Registered.Values.Select(p => p.Caption);
 
