@@ -67,8 +67,8 @@ public static class BridgeContract
             catch (Exception ex)
             {
                 // Anything unexpected must still reply, so the panel's request
-                // does not sit pending.
-                Reply(false, "Could not fetch the model: " + ex.Message);
+                // does not sit pending; the reply reaches the web view on the UI thread.
+                RhinoApp.InvokeOnUiThread(() => Reply(false, "Could not fetch the model: " + ex.Message));
             }
         });
     }

@@ -86,8 +86,8 @@ public static class NavigationPolicy
             }
 
             // Exact match or a segment prefix: "/pricing" and "/pricing/x" escape, but "/pricingx"
-            // stays. The exact match is case-sensitive; the prefix is not.
-            if (MarketingPaths.Any(m => path == m || path.StartsWith(m + "/", StringComparison.OrdinalIgnoreCase)))
+            // stays. Both ignore case.
+            if (MarketingPaths.Any(m => path.Equals(m, StringComparison.OrdinalIgnoreCase) || path.StartsWith(m + "/", StringComparison.OrdinalIgnoreCase)))
             {
                 return false;
             }

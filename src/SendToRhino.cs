@@ -58,9 +58,9 @@ namespace ObveZo
                 else if (!string.IsNullOrEmpty(glb))
                     staged.Add(await StageOne(glb!, ".glb", "Gemstones", true, true) with { GemsOnly = true });
             }
-            else if (allParts.Count > 1)
+            else if (allParts.Count > 1 || (allParts.Count == 1 && string.IsNullOrEmpty(step3dm) && string.IsNullOrEmpty(glb)))
             {
-                // No STEP — the per-part GLBs beat one blob.
+                // No STEP — the per-part GLBs beat one blob; a single part is staged when nothing else is.
                 foreach (var (u, n) in allParts) staged.Add(await StageOne(u, ".glb", n, GemName.IsMatch(n), true));
             }
             else if (!string.IsNullOrEmpty(step3dm))

@@ -56,6 +56,7 @@ public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 public class CoreWebView2
 {
     private readonly Action<string> _showAddress;
+    private readonly Thread _uiThread = Thread.CurrentThread;
     private int _documentScripts;
 
     internal CoreWebView2(Action<string> showAddress) => _showAddress = showAddress;
@@ -80,7 +81,12 @@ public class CoreWebView2
         return Task.FromResult("null");
     }
 
-    public void PostWebMessageAsJson(string webMessageAsJson) => Console.WriteLine("Page: message " + webMessageAsJson);
+    /// <summary>As in the runtime, only the thread that created the page may post to it.</summary>
+    public void PostWebMessageAsJson(string webMessageAsJson)
+    {
+        if (Thread.CurrentThread != _uiThread) throw new InvalidOperationException("CoreWebView2 can only be accessed from the UI thread.");
+        Console.WriteLine("Page: message " + webMessageAsJson);
+    }
 
     public void Reload()
     {
