@@ -30,8 +30,8 @@ public static class RhinoBridge
   window.obveZo = {{
     isRhino: true,
     rhinoVersion: '{rhinoVersion}',
-    pluginVersion: '0.2.1',
-    bridgeApi: 1,
+    pluginVersion: '{SolvolinPlugin.PluginVersion}',
+    bridgeApi: {BridgeContract.BridgeApiVersion},
     ackBuild() {{
       window.chrome.webview.postMessage({{ type: 'solvolin:ack-build' }});
     }},

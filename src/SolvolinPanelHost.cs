@@ -44,7 +44,7 @@ public class SolvolinPanelHost : UserControl
 
             var core = _webView.CoreWebView2;
             core.Settings.UserAgent = core.Settings.UserAgent +
-                                      " ObveZo/0.2.1";
+                                      " ObveZo/" + SolvolinPlugin.PluginVersion;
             core.Settings.AreDefaultContextMenusEnabled = false;
             core.Settings.IsStatusBarEnabled = false;
 

@@ -31,17 +31,17 @@ public static class VersionCheck
 
                 int api = root.TryGetProperty("bridge", out var b) &&
                           b.TryGetProperty("api", out var a) ? a.GetInt32() : 1;
-                if (api > 1)
+                if (api > BridgeContract.BridgeApiVersion)
                 {
                     BridgeApiStale = true;
                     RhinoApp.WriteLine(
                         "Solvolin: this plugin is too old for the current Solvolin server — update it (PackageManager → Solvolin) to keep Send-to-Rhino working.");
                     return;
                 }
-                if (IsNewer(latest, "0.2.1"))
+                if (IsNewer(latest, SolvolinPlugin.PluginVersion))
                 {
                     RhinoApp.WriteLine(
-                        $"Solvolin: version {latest} is available (you have {"0.2.1"}) — " +
+                        $"Solvolin: version {latest} is available (you have {SolvolinPlugin.PluginVersion}) — " +
                         "update via PackageManager → Solvolin.");
                 }
             }
