@@ -90,7 +90,7 @@ public static class RhinoBridge
                 {
                     BuildWatchdog.Pulse();
                 }
-                RhinoApp.WriteLine("Solvolin: " + (msg.TryGetProperty("message", out var m2) ? m2.GetString() : ""));
+                RhinoApp.WriteLine("Solvolin: " + (msg.TryGetProperty("message", out var message) ? message.GetString() : ""));
                 return;
             }
 
