@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using Rhino.PlugIns;
 using Rhino.UI;
 
@@ -30,7 +29,7 @@ public class SolvolinPlugin : PlugIn
             this,
             typeof(SolvolinPanelHost),
             "Solvolin",
-            (Icon?)null,
+            null,
             PanelType.System);
         // Runs in the background so a slow check never delays plugin load; its result feeds
         // BridgeApiStale.
